@@ -29,6 +29,8 @@ namespace MultiClipboard
         /// </summary>
         public static string UpdateUrl { get { return Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl; } }
         public const string ReportUrlDefault = "https://contact.example/report";
+        /// <summary>IZ_REPORT_URL, when set, replaces ReportUrlDefault, as IZ_UPDATE_URL does for VersionUrl.</summary>
+        public static string ReportUrl { get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportUrlDefault; } }
         public const string PageUrl = "https://maker.example/apps/multiclip/";
         public const string HowtoUrl = "https://maker.example/apps/multiclip/#howto";
         public const string QnaUrl = "https://maker.example/qna/?cat=multiclip";

@@ -402,7 +402,8 @@ namespace MultiClipboard
             }
 
             watcher?.Dispose();
-            owner.DestroyHandle();
+            // Mono's X11 layer throws here for a window that is not a control; the process ends anyway.
+            try { owner.DestroyHandle(); } catch (InvalidCastException) { }
 
             sb.AppendLine("BAD\t" + fail);
             if (logPath != null)

@@ -1,0 +1,363 @@
+/* Stand-in for Windows (user32/kernel32/advapi32) used when the program runs under Mono on Linux; not part of the Windows build. */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <fcntl.h>
+#include <signal.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/file.h>
+#include <sys/stat.h>
+#include <sys/syscall.h>
+#include <unistd.h>
+
+typedef int BOOL;
+typedef uint32_t UINT, DWORD;
+
+/* ---- files ---- */
+static const char *dir(void) {
+    static char d[512];
+    if (!*d) {
+        const char *e = getenv("WINSTUB_DIR");
+        char s[600];
+        if (e && *e) snprintf(d, sizeof d, "%s", e);
+        else snprintf(d, sizeof d, "/tmp/winstub-%u", (unsigned)getuid());
+        mkdir(d, 0700);
+        snprintf(s, sizeof s, "%s/windows", d); mkdir(s, 0700);
+        snprintf(s, sizeof s, "%s/hotkeys", d); mkdir(s, 0700);
+    }
+    return d;
+}
+
+static char *P(char *b, const char *fmt, ...) {
+    va_list ap;
+    int n = snprintf(b, 600, "%s/", dir());
+    va_start(ap, fmt); vsnprintf(b + n, 600 - n, fmt, ap); va_end(ap);
+    return b;
+}
+
+static char *slurp(const char *path, size_t *len) {
+    int fd = open(path, O_RDONLY | O_CLOEXEC);
+    size_t n = 0, cap = 256; ssize_t r;
+    char *b;
+    if (fd < 0) return NULL;
+    b = malloc(cap);
+    while (b && (r = read(fd, b + n, cap - n - 1)) > 0)
+        if ((n += r) + 1 == cap) { char *t = realloc(b, cap *= 2); if (!t) { free(b); b = NULL; } else b = t; }
+    close(fd);
+    if (b) b[n] = 0;
+    if (len) *len = n;
+    return b;
+}
+
+static int write_atomic(const char *path, const void *data, size_t n) {
+    char tmp[700]; const char *p = data; ssize_t r; int fd;
+    snprintf(tmp, sizeof tmp, "%s.tmp.%d", path, (int)getpid());
+    if ((fd = open(tmp, O_WRONLY | O_CREAT | O_TRUNC | O_CLOEXEC, 0600)) < 0) return 0;
+    while (n && (r = write(fd, p, n)) > 0) p += r, n -= r;
+    if (close(fd) || n || rename(tmp, path)) { unlink(tmp); return 0; }
+    return 1;
+}
+
+static int read_pid(const char *path) {
+    char *b = slurp(path, NULL); int pid = b ? atoi(b) : 0;
+    free(b); return pid;
+}
+
+static int write_pid(const char *path) {
+    char s[16]; int n = snprintf(s, sizeof s, "%d", (int)getpid());
+    return write_atomic(path, s, n);
+}
+
+static int alive(int pid) { return pid > 0 && (kill(pid, 0) == 0 || errno == EPERM); }
+
+/* ---- kernel32 ---- */
+typedef struct { size_t size; } GH;
+
+void *GlobalAlloc(UINT flags, size_t bytes) {
+    GH *h;
+    (void)flags;
+    if (bytes > SIZE_MAX - sizeof(GH) || !(h = calloc(1, sizeof(GH) + bytes))) return NULL;
+    h->size = bytes;
+    return h;
+}
+void *GlobalLock(void *h) { return h ? (GH *)h + 1 : NULL; }
+BOOL GlobalUnlock(void *h) { (void)h; return 0; }
+size_t GlobalSize(void *h) { return h ? ((GH *)h)->size : 0; }
+void *GlobalFree(void *h) { free(h); return NULL; }
+DWORD GetCurrentThreadId(void) { return (DWORD)syscall(SYS_gettid); }
+void *OpenProcess(DWORD access, BOOL inherit, DWORD pid) {
+    (void)access; (void)inherit;
+    return pid && alive((int)pid) ? (void *)(uintptr_t)(0x100000000ULL | pid) : NULL;
+}
+BOOL CloseHandle(void *h) { (void)h; return 1; }
+
+/* ---- advapi32 ---- */
+BOOL OpenProcessToken(void *process, DWORD access, void **token) {
+    (void)access;
+    if (!process) return 0;
+    *token = process;
+    return 1;
+}
+BOOL GetTokenInformation(void *token, int cls, void *buf, DWORD len, DWORD *retlen) {
+    (void)token;
+    if (cls != 20 || len < 4 || !buf) return 0;
+    memset(buf, 0, 4);
+    if (retlen) *retlen = 4;
+    return 1;
+}
+
+/* ---- clipboard ---- */
+typedef struct { UINT id, size; unsigned char *data; } Fmt;
+static Fmt *fmts; static int nf, capf;
+static uint32_t seq; static void *owner;
+static int lockfd = -1, is_open, changed;
+static void *open_hwnd;
+static void **given; static int ngiven, capg;
+
+static void clear(void) {
+    for (int i = 0; i < nf; i++) free(fmts[i].data);
+    nf = 0;
+}
+
+static int put(UINT id, const void *data, UINT size) {
+    unsigned char *d = malloc(size ? size : 1);
+    int i;
+    if (!d) return 0;
+    memcpy(d, data, size);
+    for (i = 0; i < nf && fmts[i].id != id; i++);
+    if (i == nf) {
+        if (nf == capf) {
+            Fmt *t = realloc(fmts, (capf = capf ? capf * 2 : 8) * sizeof *t);
+            if (!t) { free(d); return 0; }
+            fmts = t;
+        }
+        nf++;
+    } else free(fmts[i].data);
+    fmts[i] = (Fmt){ id, size, d };
+    return 1;
+}
+
+static void load(void) {
+    char p[600]; size_t n; uint32_t c, id, sz; uint64_t o;
+    unsigned char *b = (unsigned char *)slurp(P(p, "clip"), &n), *q = b;
+    clear(); seq = 0; owner = NULL;
+    if (b && n >= 16) {
+        memcpy(&seq, q, 4); memcpy(&o, q + 4, 8); memcpy(&c, q + 12, 4);
+        owner = (void *)(uintptr_t)o; q += 16;
+        while (c-- && (size_t)(b + n - q) >= 8) {
+            memcpy(&id, q, 4); memcpy(&sz, q + 4, 4); q += 8;
+            if (sz > (size_t)(b + n - q)) break;
+            put(id, q, sz); q += sz;
+        }
+    }
+    free(b);
+}
+
+static int save(void) {
+    char p[600]; size_t n = 16; unsigned char *b, *q; uint64_t o = (uintptr_t)owner; uint32_t c = nf; int ok;
+    for (int i = 0; i < nf; i++) n += 8 + fmts[i].size;
+    if (!(q = b = malloc(n))) return 0;
+    memcpy(q, &seq, 4); memcpy(q + 4, &o, 8); memcpy(q + 12, &c, 4); q += 16;
+    for (int i = 0; i < nf; i++) {
+        memcpy(q, &fmts[i].id, 4); memcpy(q + 4, &fmts[i].size, 4);
+        memcpy(q + 8, fmts[i].data, fmts[i].size); q += 8 + fmts[i].size;
+    }
+    ok = write_atomic(P(p, "clip"), b, n);
+    free(b);
+    return ok;
+}
+
+BOOL OpenClipboard(void *hwnd) {
+    char p[600];
+    if (is_open) return open_hwnd == hwnd;
+    if (lockfd < 0 && (lockfd = open(P(p, "clip.lock"), O_RDWR | O_CREAT | O_CLOEXEC, 0600)) < 0) return 0;
+    if (flock(lockfd, LOCK_EX | LOCK_NB)) return 0;
+    load();
+    is_open = 1; open_hwnd = hwnd; changed = 0;
+    if (hwnd) write_pid(P(p, "windows/%llx", (unsigned long long)(uintptr_t)hwnd));
+    return 1;
+}
+
+BOOL CloseClipboard(void) {
+    int ok = 1;
+    if (!is_open) return 0;
+    if (changed) { seq++; ok = save(); }
+    for (int i = 0; i < ngiven; i++) free(given[i]);
+    ngiven = 0;
+    clear();
+    is_open = changed = 0; open_hwnd = NULL;
+    flock(lockfd, LOCK_UN);
+    return ok;
+}
+
+BOOL EmptyClipboard(void) {
+    if (!is_open) return 0;
+    clear();
+    owner = open_hwnd; changed = 1;
+    return 1;
+}
+
+void *SetClipboardData(UINT fmt, void *hmem) {
+    if (!is_open || !hmem || !put(fmt, GlobalLock(hmem), (UINT)GlobalSize(hmem))) return NULL;
+    GlobalFree(hmem);
+    changed = 1;
+    return hmem;
+}
+
+void *GetClipboardData(UINT fmt) {
+    void *h;
+    if (!is_open) return NULL;
+    for (int i = 0; i < nf; i++) {
+        if (fmts[i].id != fmt) continue;
+        if (ngiven == capg) {
+            void **t = realloc(given, (capg = capg ? capg * 2 : 8) * sizeof *t);
+            if (!t) return NULL;
+            given = t;
+        }
+        if (!(h = GlobalAlloc(0, fmts[i].size))) return NULL;
+        memcpy(GlobalLock(h), fmts[i].data, fmts[i].size);
+        return given[ngiven++] = h;
+    }
+    return NULL;
+}
+
+UINT EnumClipboardFormats(UINT prev) {
+    if (!is_open || !nf) return 0;
+    if (!prev) return fmts[0].id;
+    for (int i = 0; i + 1 < nf; i++) if (fmts[i].id == prev) return fmts[i + 1].id;
+    return 0;
+}
+
+static char *to_utf8(const uint16_t *s) {
+    size_t n = 0; char *o, *p;
+    while (s[n]) n++;
+    if (!(p = o = malloc(n * 3 + 1))) return NULL;
+    for (size_t i = 0; i < n; i++) {
+        uint32_t c = s[i];
+        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
+        if (c < 0x80) *p++ = c;
+        else if (c < 0x800) { *p++ = 0xC0 | c >> 6; *p++ = 0x80 | (c & 63); }
+        else if (c < 0x10000) { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 63); *p++ = 0x80 | (c & 63); }
+        else { *p++ = 0xF0 | c >> 18; *p++ = 0x80 | (c >> 12 & 63); *p++ = 0x80 | (c >> 6 & 63); *p++ = 0x80 | (c & 63); }
+    }
+    *p = 0;
+    return o;
+}
+
+static int line_eq(const char *l, const char *name) {   /* ASCII case-insensitive, line ends at '\n' */
+    for (;; l++, name++) {
+        int a = *l == '\n' ? 0 : (unsigned char)*l, b = (unsigned char)*name;
+        if (a >= 'A' && a <= 'Z') a += 32;
+        if (b >= 'A' && b <= 'Z') b += 32;
+        if (a != b) return 0;
+        if (!a) return 1;
+    }
+}
+
+UINT RegisterClipboardFormatW(const uint16_t *wname) {
+    char p[600], *name, *b, *l; size_t n = 0; UINT id = 0, i = 0; int fd;
+    if (!wname || !*wname || !(name = to_utf8(wname))) return 0;
+    if (strchr(name, '\n') || (fd = open(P(p, "formats.lock"), O_RDWR | O_CREAT | O_CLOEXEC, 0600)) < 0) { free(name); return 0; }
+    flock(fd, LOCK_EX);
+    b = slurp(P(p, "formats"), &n);
+    for (l = b; l && *l; i++, l = (l = strchr(l, '\n')) ? l + 1 : NULL)
+        if (line_eq(l, name)) { id = 0xC000 + i; break; }
+    if (!id) {
+        FILE *f = fopen(p, "a");
+        if (f) {
+            if (n && b[n - 1] != '\n') fputc('\n', f);
+            fprintf(f, "%s\n", name);
+            if (!fclose(f)) id = 0xC000 + i;
+        }
+    }
+    free(b); free(name);
+    close(fd);
+    return id;
+}
+
+int GetClipboardFormatNameW(UINT id, uint16_t *buf, int max) {
+    char p[600], *b, *l; int n = 0;
+    if (id < 0xC000 || !buf || max <= 0 || !(b = slurp(P(p, "formats"), NULL))) return 0;
+    for (l = b, id -= 0xC000; l && *l && id; id--) if ((l = strchr(l, '\n'))) l++;
+    if (l && *l) {
+        const unsigned char *q = (const unsigned char *)l;
+        while (*q && *q != '\n' && n < max - 1) {
+            uint32_t c = *q++; int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+            if (k) c &= 0x3F >> k;
+            while (k-- && (*q & 0xC0) == 0x80) c = c << 6 | (*q++ & 63);
+            if (c < 0x10000) buf[n++] = c;
+            else if (n + 2 <= max - 1) { c -= 0x10000; buf[n++] = 0xD800 | c >> 10; buf[n++] = 0xDC00 | (c & 0x3FF); }
+            else break;
+        }
+    }
+    buf[n] = 0;
+    free(b);
+    return n;
+}
+
+void *GetClipboardOwner(void) {
+    char p[600]; size_t n; uint64_t o = 0; char *b;
+    if (is_open) return owner;
+    if ((b = slurp(P(p, "clip"), &n)) && n >= 12) memcpy(&o, b + 4, 8);
+    free(b);
+    return (void *)(uintptr_t)o;
+}
+
+DWORD GetClipboardSequenceNumber(void) {
+    char p[600]; size_t n; uint32_t s = 0; char *b;
+    if ((b = slurp(P(p, "clip"), &n)) && n >= 4) memcpy(&s, b, 4);
+    free(b);
+    return s;
+}
+
+/* ---- windows, input, hotkeys ---- */
+void *GetForegroundWindow(void) { return NULL; }
+BOOL SetForegroundWindow(void *h) { (void)h; return 1; }
+
+BOOL IsWindow(void *h) {
+    char p[600];
+    return alive(read_pid(P(p, "windows/%llx", (unsigned long long)(uintptr_t)h)));
+}
+
+DWORD GetWindowThreadProcessId(void *h, DWORD *pid) {
+    char p[600];
+    DWORD v = (DWORD)read_pid(P(p, "windows/%llx", (unsigned long long)(uintptr_t)h));
+    if (pid) *pid = v;
+    return v;
+}
+
+BOOL AttachThreadInput(DWORD a, DWORD b, BOOL attach) { (void)a; (void)b; (void)attach; return 1; }
+void *FindWindowExW(void *parent, void *after, const uint16_t *cls, const uint16_t *title) {
+    (void)parent; (void)after; (void)cls; (void)title; return NULL;
+}
+int GetClassNameW(void *h, uint16_t *buf, int max) { (void)h; if (buf && max > 0) *buf = 0; return 0; }
+short GetAsyncKeyState(int vk) { (void)vk; return 0; }
+UINT SendInput(UINT n, void *inputs, int size) { (void)inputs; (void)size; return n; }
+
+static struct { void *hwnd; int id, used; UINT mods, vk; } hk[16];
+
+BOOL RegisterHotKey(void *hwnd, int id, UINT mods, UINT vk) {
+    char p[600]; int i, pid;
+    mods &= 0xF;
+    pid = read_pid(P(p, "hotkeys/%u_%u", mods, vk));
+    if (pid && pid != getpid() && alive(pid)) return 0;
+    for (i = 0; i < 16 && hk[i].used; i++);
+    if (i == 16 || !write_pid(p)) return 0;
+    hk[i].hwnd = hwnd; hk[i].id = id; hk[i].used = 1; hk[i].mods = mods; hk[i].vk = vk;
+    return 1;
+}
+
+BOOL UnregisterHotKey(void *hwnd, int id) {
+    char p[600];
+    for (int i = 0; i < 16; i++) {
+        if (!hk[i].used || hk[i].hwnd != hwnd || hk[i].id != id) continue;
+        if (read_pid(P(p, "hotkeys/%u_%u", hk[i].mods, hk[i].vk)) == getpid()) unlink(p);
+        hk[i].used = 0;
+        return 1;
+    }
+    return 0;
+}
