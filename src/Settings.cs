@@ -50,7 +50,7 @@ namespace MultiClipboard
                 {
                     case "cols": if (int.TryParse(v, out int c) && c >= 2 && c <= 5) s.Cols = c; break;
                     case "rows": if (int.TryParse(v, out int r) && r >= 2 && r <= 5) s.Rows = r; break;
-                    case "key": s.Key = Hotkey.Parse(v); break;
+                    case "key": var k = Hotkey.Parse(v); if (!k.None || v.Length == 0) s.Key = k; break;
                     case "oursfirst": if (v == "0" || v == "1") s.OursFirst = v == "1"; break;
                     case "apps": s.OtherApps = v.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList(); break;
                     case "autostartasked": s.AutoStartAsked = v == "1"; break;

@@ -74,8 +74,6 @@ t settings-defaults defaults "expect=defaults|3x3${TAB}Ctrl + Shift + V${TAB}our
 t settings-save-load saveload 'expect=savenone|없음'
 t hotkey-text 'hotkey=Ctrl+Alt+B' "expect=hotkey|Ctrl + Alt + B${TAB}Ctrl+Alt+B${TAB}none=0" 'hotkey=Ctrl+Nothing' "expect=hotkey|없음${TAB}${TAB}none=1" \
   'hotkey=Ctrl + Shift + F5' "expect=hotkey|Ctrl + Shift + F5${TAB}Ctrl+Shift+F5${TAB}none=0" 'hotkey=Ctrl+Alt' "expect=hotkey|없음${TAB}${TAB}none=1"
-printf 'cols=9\nrows=x\nkey=Alt+Q\noursfirst=0\n' > "$IZ_DATA/settings.txt"
-t settings-bad-values-keep-defaults 'hotkey=Alt+Q' saveload 'expect=savenone|없음'
 t autostart autostart=fix 'expect=autostart|(none)' autostart=register "expect=autostart|\"$EXE\" --tray" autostart=unregister 'expect=autostart|(none)'
 t explorer-menu explorer=fix 'expect=explorer|(none)' explorer=register "expect=explorer|\"$EXE\" --explorer \"%V\"" explorer=unregister 'expect=explorer|(none)'
 REG=$HOME/.mono/registry/CurrentUser/software
@@ -116,10 +114,11 @@ python3 stubs/site.py $P2 1.0.0.0 "$T/reports2.txt" & PIDS+=($!)
 
 # A: an earlier user of this machine, started hidden (--tray), holding Ctrl+Alt+Q; its site announces the same version.
 mkdir -p "$T/a"
-printf 'key=Ctrl+Alt+Q\nfirstrundone=1\nautostartasked=1\n' > "$T/a/settings.txt"
+printf 'key=Ctrl+Alt+Q\nfirstrundone=1\nautostartasked=1\ncols=9\nrows=x\noursfirst=yes\n' > "$T/a/settings.txt"
 IZ_DATA=$T/a IZ_UPDATE_URL=http://127.0.0.1:$P2/v.json mono "$EXE" --tray > "$T/a.out" 2>&1 & PIDS+=($!)
 sleep 3
 check tray-start-is-silent bash -c "! grep -qF '실행 중입니다' '$T/seen.txt'"
+check settings-bad-values-keep-defaults grep -qz 'cols=3.rows=3.key=Ctrl+Alt+Q.oursfirst=1.apps=EXCEL,WINWORD,chrome,msedge' "$T/a/settings.txt"
 # B: the user's first start, with a stale Explorer menu left by a moved exe.
 sed -i "s#$EXE#/old/MultiClipboard.exe#" "$REG/classes/directory/background/shell/bralatec/command/values.xml"
 mono "$EXE" --test autostart=unregister > /dev/null 2>&1
@@ -158,6 +157,9 @@ xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 141 cli
 utf16 "while paused" | "$BIN/clipput" 13 - > /dev/null; sleep 0.8
 send "dump|$T/d3.txt"; sleep 0.5
 check pause-from-tray-menu bash -c "! grep -q paused '$T/d3.txt'"
+send paste; sleep 1
+check list-shows-paused test -n "$(win '기록 멈춤')"
+xdotool key Escape; send hide; sleep 0.5
 xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 141 click 1; sleep 0.5
 utf16 "resumed" | "$BIN/clipput" 13 - > /dev/null; sleep 0.8
 send "dump|$T/d4.txt"; sleep 0.5
@@ -165,15 +167,26 @@ check resume-from-tray-menu grep -q "resumed" "$T/d4.txt"
 xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 163 click 1; sleep 0.5
 send "dump|$T/d5.txt"; sleep 0.5
 check clear-all-from-tray-menu test ! -s "$T/d5.txt"
+send "explorer|$T/out3"; sleep 1
+utf16 "new while open" | "$BIN/clipput" 13 - > /dev/null; sleep 1
+check open-list-follows-store test -n "$(win 'out3 폴더에 저장: .txt 파일')"
+send hide; sleep 0.5
 
 # settings: a key another program holds is refused; a free key and a 4 x 3 grid are kept
 SET="Orin Multi Clipboard 설정"
 send settings; sleep 1.5
 check settings-opens test -n "$(win "$SET")"
+click "$SET" 200 36; xdotool key shift+a; click "$SET" 560 413; sleep 0.5
+check settings-key-needs-ctrl-alt-win grep -q '^key=Ctrl+Shift+V$' "$T/b/settings.txt"
+send settings; sleep 1.5
 click "$SET" 200 36; xdotool key ctrl+alt+q; click "$SET" 560 413; sleep 0.5; xdotool key Return; sleep 0.5
 check settings-refuses-taken-key grep -q '^key=Ctrl+Shift+V$' "$T/b/settings.txt"
 click "$SET" 200 36; xdotool key ctrl+alt+b; click "$SET" 188 116; xdotool key Down Return; sleep 0.3
+click "$SET" 300 66; click "$SET" 520 75; sleep 1
+click "프로그램 목록 - Orin" 100 150; xdotool key ctrl+a BackSpace; xdotool type notepad.exe; xdotool key ctrl+Return; xdotool type EXCEL; xdotool key ctrl+Return; xdotool type ' excel '
+click "프로그램 목록 - Orin" 240 310; sleep 0.5
 click "$SET" 560 413; sleep 0.8; xdotool key Return; sleep 0.8
+check settings-others-first-list grep -qz 'oursfirst=0.apps=notepad,EXCEL.' "$T/b/settings.txt"
 check settings-apply-saves grep -q '^key=Ctrl+Alt+B$' "$T/b/settings.txt"
 check settings-grid-saved grep -q '^cols=4$' "$T/b/settings.txt"
 send hide; sleep 0.8
