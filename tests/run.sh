@@ -170,7 +170,8 @@ check clear-all-from-tray-menu test ! -s "$T/d5.txt"
 send "explorer|$T/out3"; sleep 1
 utf16 "new while open" | "$BIN/clipput" 13 - > /dev/null; sleep 1
 check open-list-follows-store test -n "$(win 'out3 폴더에 저장: .txt 파일')"
-send hide; sleep 0.5
+rm -f "$T"/out3/*; click "Welvirel 멀티 붙여넣기" 100 100; sleep 0.5
+check click-on-cell-picks grep -q "new while open" "$T"/out3/IxtaNia_*.txt
 
 # settings: a key another program holds is refused; a free key and a 4 x 3 grid are kept
 SET="Orin Multi Clipboard 설정"
@@ -213,7 +214,9 @@ send quit; sleep 2
 check quit-ends-process bash -c "! kill -0 $B"
 mono "$EXE" > "$T/b2.out" 2>&1 & B=$!; PIDS+=($B)
 check restart-running-balloon wait_seen "시계 옆에서 실행 중입니다" 10
-send "explorer|$T/out3"; sleep 1
+send quit; sleep 1.5
+mono "$EXE" --explorer "$T/out3" > "$T/b3.out" 2>&1 & PIDS+=($!); sleep 4
+check explorer-start-opens-list test -n "$(win 'out3 폴더에 저장')"
 check restart-keeps-grid bash -c "xwininfo -id $(win 'Welvirel 멀티 붙여넣기') | grep -q 'Width: 790'"
 send quit; sleep 1
 
