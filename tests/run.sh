@@ -3,7 +3,7 @@
 # (--test ... expect=NAME|VALUE, exit code = failures), then the running program, driven as a user
 # would (another process copying, commands on its pipe, keys and clicks with xdotool).
 # Ends with the line "N passed, N failed". Needs mono, Xvfb (when there is no DISPLAY), xdotool,
-# x11-utils and python3.
+# x11-utils, openbox and python3.
 set -u
 cd "$(dirname "$0")/.."
 ROOT=$PWD
@@ -159,7 +159,8 @@ send "dump|$T/d3.txt"; sleep 0.5
 check pause-from-tray-menu bash -c "! grep -q paused '$T/d3.txt'"
 send paste; sleep 1
 check list-shows-paused test -n "$(win '기록 멈춤')"
-xdotool key Escape; send hide; sleep 0.5
+xdotool key Escape; sleep 0.5
+check escape-hides-list test -z "$(win '기록 멈춤')"
 xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 141 click 1; sleep 0.5
 utf16 "resumed" | "$BIN/clipput" 13 - > /dev/null; sleep 0.8
 send "dump|$T/d4.txt"; sleep 0.5
@@ -218,6 +219,16 @@ send quit; sleep 1.5
 mono "$EXE" --explorer "$T/out3" > "$T/b3.out" 2>&1 & PIDS+=($!); sleep 4
 check explorer-start-opens-list test -n "$(win 'out3 폴더에 저장')"
 check restart-keeps-grid bash -c "xwininfo -id $(win 'Welvirel 멀티 붙여넣기') | grep -q 'Width: 790'"
+send quit; sleep 1.5
+
+# Losing focus hides the list; only a window manager tells the program that it lost focus.
+n=$((${DISPLAY#:} + 1)); while [ -e /tmp/.X11-unix/X$n ]; do n=$((n + 1)); done
+Xvfb :$n -screen 0 1280x800x24 > /dev/null 2>&1 & PIDS+=($!); sleep 1
+DISPLAY=:$n openbox > /dev/null 2>&1 & PIDS+=($!); sleep 1
+DISPLAY=:$n mono "$EXE" --explorer "$T/out3" > "$T/c.out" 2>&1 & PIDS+=($!); sleep 4
+check list-open-under-window-manager test -n "$(DISPLAY=:$n win 'out3 폴더에 저장')"
+DISPLAY=:$n xdotool mousemove 50 50 click 1; sleep 1
+check losing-focus-hides-list test -z "$(DISPLAY=:$n win 'out3 폴더에 저장')"
 send quit; sleep 1
 
 echo "$pass passed, $failed failed"
