@@ -299,18 +299,26 @@ int GetClipboardFormatNameW(UINT id, uint16_t *buf, int max) {
     return n;
 }
 
+/* The state file's head (seq, owner) without reading the formats: polled several times a second. */
+static int head(uint32_t *s, uint64_t *o) {
+    char p[600]; unsigned char b[12]; int fd = open(P(p, "clip"), O_RDONLY | O_CLOEXEC), ok;
+    if (fd < 0) return 0;
+    ok = pread(fd, b, 12, 0) == 12;
+    close(fd);
+    if (ok) { memcpy(s, b, 4); memcpy(o, b + 4, 8); }
+    return ok;
+}
+
 void *GetClipboardOwner(void) {
-    char p[600]; size_t n; uint64_t o = 0; char *b;
+    uint32_t s; uint64_t o = 0;
     if (is_open) return owner;
-    if ((b = slurp(P(p, "clip"), &n)) && n >= 12) memcpy(&o, b + 4, 8);
-    free(b);
+    head(&s, &o);
     return (void *)(uintptr_t)o;
 }
 
 DWORD GetClipboardSequenceNumber(void) {
-    char p[600]; size_t n; uint32_t s = 0; char *b;
-    if ((b = slurp(P(p, "clip"), &n)) && n >= 4) memcpy(&s, b, 4);
-    free(b);
+    uint32_t s = 0; uint64_t o;
+    head(&s, &o);
     return s;
 }
 
