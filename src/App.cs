@@ -176,8 +176,7 @@ namespace MultiClipboard
                 {
                     string made = Paster.SaveToFolder(it, mode, t.Folder, null);
                     // An empty FolderName falls back to the generic word for folder.
-                    string where = t.IsDesktop ? "바탕 화면" : t.FolderName.Length > 0 ? t.FolderName + " 폴더" : "폴더";
-                    Balloon(where + "에 만들었습니다: " + made, ToolTipIcon.Info);
+                    Balloon(t.Place + "에 만들었습니다: " + made, ToolTipIcon.Info);
                     return;
                 }
                 string warn = await Paster.PasteAsync(watcher, it, mode, t);

@@ -60,10 +60,9 @@ namespace MultiClipboard
         // 폴더에 저장할 때 막대에 적는 말: 어디에, 무엇으로.
         public static string BarHint(Target t, ClipItem item)
         {
-            string where = t.IsDesktop ? "바탕 화면" : t.FolderName.Length > 0 ? t.FolderName + " 폴더" : "폴더";
             string what = item == null ? "파일" : item.HasFiles ? "복사한 파일 그대로"
                         : item.HasText ? ".txt 파일" : item.HasImage ? ".png 파일" : "파일";
-            return where + "에 저장: " + what;
+            return t.Place + "에 저장: " + what;
         }
 
         public void ShowFor(Target t, Point at)

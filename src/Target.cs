@@ -16,6 +16,8 @@ namespace MultiClipboard
         public bool IsDesktop;
         // 폴더의 마지막 이름. 드라이브 맨 위는 "".
         public string FolderName { get { return string.IsNullOrEmpty(Folder) ? "" : Path.GetFileName(Folder.TrimEnd('\\', '/')); } }
+        // 알림과 목록 막대에 쓰는 폴더 이름: 바탕 화면, "이름 폴더", 이름이 없으면 그냥 폴더.
+        public string Place { get { return IsDesktop ? "바탕 화면" : FolderName.Length > 0 ? FolderName + " 폴더" : "폴더"; } }
 
         public static Target Of(IntPtr hwnd)
         {
