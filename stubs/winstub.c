@@ -279,22 +279,27 @@ UINT RegisterClipboardFormatW(const uint16_t *wname) {
     return id;
 }
 
+/* One line of UTF-8 (it ends at '\n') into buf as UTF-16, cut to max - 1 units; gives the length. */
+static int utf16_line(const char *l, uint16_t *buf, int max) {
+    const unsigned char *q = (const unsigned char *)l; int n = 0;
+    while (*q && *q != '\n' && n < max - 1) {
+        uint32_t c = *q++; int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+        if (k) c &= 0x3F >> k;
+        while (k-- && (*q & 0xC0) == 0x80) c = c << 6 | (*q++ & 63);
+        if (c < 0x10000) buf[n++] = c;
+        else if (n + 2 <= max - 1) { c -= 0x10000; buf[n++] = 0xD800 | c >> 10; buf[n++] = 0xDC00 | (c & 0x3FF); }
+        else break;
+    }
+    buf[n] = 0;
+    return n;
+}
+
 int GetClipboardFormatNameW(UINT id, uint16_t *buf, int max) {
     char p[600], *b, *l; int n = 0;
     if (id < 0xC000 || !buf || max <= 0 || !(b = slurp(P(p, "formats"), NULL))) return 0;
     for (l = b, id -= 0xC000; l && *l && id; id--) if ((l = strchr(l, '\n'))) l++;
-    if (l && *l) {
-        const unsigned char *q = (const unsigned char *)l;
-        while (*q && *q != '\n' && n < max - 1) {
-            uint32_t c = *q++; int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-            if (k) c &= 0x3F >> k;
-            while (k-- && (*q & 0xC0) == 0x80) c = c << 6 | (*q++ & 63);
-            if (c < 0x10000) buf[n++] = c;
-            else if (n + 2 <= max - 1) { c -= 0x10000; buf[n++] = 0xD800 | c >> 10; buf[n++] = 0xDC00 | (c & 0x3FF); }
-            else break;
-        }
-    }
-    buf[n] = 0;
+    if (l) n = utf16_line(l, buf, max);
+    else buf[0] = 0;
     free(b);
     return n;
 }
@@ -323,12 +328,46 @@ DWORD GetClipboardSequenceNumber(void) {
 }
 
 /* ---- windows, input, hotkeys ---- */
-void *GetForegroundWindow(void) { return NULL; }
-BOOL SetForegroundWindow(void *h) { (void)h; return 1; }
+/* A window's entry windows/HANDLE holds its process id; a window made by CreateWindowExA (another
+   program's, such as winfront's) has its class on the next line. The file front names the window
+   in front. */
+static char *entry(void *h, int *pid) {
+    char p[600], *b = slurp(P(p, "windows/%llx", (unsigned long long)(uintptr_t)h), NULL);
+    *pid = b ? atoi(b) : 0;
+    return b;
+}
+
+static const char *class_in(const char *e) { const char *c = e ? strchr(e, '\n') : NULL; return c ? c + 1 : NULL; }
+
+void *CreateWindowExA(DWORD exstyle, const char *cls, const char *title, DWORD style, int x, int y, int w, int h,
+                      void *parent, void *menu, void *inst, void *param) {
+    static unsigned n;
+    char p[600], s[600]; int len;
+    void *hwnd = (void *)(uintptr_t)(0x7D0000000000ULL | (uint64_t)(n++ & 0xFF) << 32 | (unsigned)getpid());
+    (void)exstyle; (void)title; (void)style; (void)x; (void)y; (void)w; (void)h; (void)parent; (void)menu; (void)inst; (void)param;
+    if (!cls || !*cls || strchr(cls, '\n')) return NULL;
+    len = snprintf(s, sizeof s, "%d\n%s", (int)getpid(), cls);
+    return len < (int)sizeof s && write_atomic(P(p, "windows/%llx", (unsigned long long)(uintptr_t)hwnd), s, len) ? hwnd : NULL;
+}
 
 BOOL IsWindow(void *h) {
     char p[600];
     return alive(read_pid(P(p, "windows/%llx", (unsigned long long)(uintptr_t)h)));
+}
+
+void *GetForegroundWindow(void) {
+    char p[600], *b = slurp(P(p, "front"), NULL);
+    void *h = b ? (void *)(uintptr_t)strtoull(b, NULL, 16) : NULL;
+    free(b);
+    return h && IsWindow(h) ? h : NULL;
+}
+
+BOOL SetForegroundWindow(void *h) {
+    char p[600], s[32]; int pid, ok; char *e = entry(h, &pid);
+    ok = class_in(e) && alive(pid);
+    free(e);
+    if (!ok) return 0;
+    return write_atomic(P(p, "front"), s, snprintf(s, sizeof s, "%llx", (unsigned long long)(uintptr_t)h));
 }
 
 DWORD GetWindowThreadProcessId(void *h, DWORD *pid) {
@@ -342,9 +381,52 @@ BOOL AttachThreadInput(DWORD a, DWORD b, BOOL attach) { (void)a; (void)b; (void)
 void *FindWindowExW(void *parent, void *after, const uint16_t *cls, const uint16_t *title) {
     (void)parent; (void)after; (void)cls; (void)title; return NULL;
 }
-int GetClassNameW(void *h, uint16_t *buf, int max) { (void)h; if (buf && max > 0) *buf = 0; return 0; }
+
+int GetClassNameW(void *h, uint16_t *buf, int max) {
+    int pid, n = 0; char *e = entry(h, &pid); const char *c = class_in(e);
+    if (buf && max > 0) { *buf = 0; if (c && alive(pid)) n = utf16_line(c, buf, max); }
+    free(e);
+    return n;
+}
+
 short GetAsyncKeyState(int vk) { (void)vk; return 0; }
-UINT SendInput(UINT n, void *inputs, int size) { (void)inputs; (void)size; return n; }
+
+/* Ctrl+V into the window in front: like a plain-text window, it takes the clipboard's Unicode text
+   (format 13) and adds it, in UTF-8, to windows/HANDLE.pasted. */
+static void paste_into_front(void) {
+    char p[600], *s = NULL; void *h = GetForegroundWindow(), *t; int i, fd;
+    if (!h) return;
+    for (i = 0; i < 40 && !OpenClipboard(NULL); i++) usleep(25000);
+    if (i == 40) return;
+    if ((t = GetClipboardData(13))) {
+        size_t n = GlobalSize(t) / 2; uint16_t *w = calloc(n + 1, 2);
+        if (w) { memcpy(w, GlobalLock(t), n * 2); s = to_utf8(w); free(w); }
+    }
+    CloseClipboard();
+    if (s && (fd = open(P(p, "windows/%llx.pasted", (unsigned long long)(uintptr_t)h), O_WRONLY | O_CREAT | O_APPEND | O_CLOEXEC, 0600)) >= 0) {
+        write(fd, s, strlen(s));
+        close(fd);
+    }
+    free(s);
+}
+
+typedef struct { uint16_t vk, scan; DWORD flags, time; void *extra; } KEYBDINPUT;
+typedef struct { int32_t dx, dy; DWORD data, flags, time; void *extra; } MOUSEINPUT;
+typedef struct { DWORD type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
+
+/* Keys go to the window in front; only Ctrl+V does anything there. */
+UINT SendInput(UINT n, void *inputs, int size) {
+    static int ctrl;
+    const INPUT *in = inputs;
+    if (size != (int)sizeof(INPUT)) return 0;
+    for (UINT i = 0; i < n; i++, in++) {
+        int vk = in->u.ki.vk, up = in->u.ki.flags & 2;   /* KEYEVENTF_KEYUP */
+        if (in->type != 1) continue;                      /* INPUT_KEYBOARD */
+        if (vk == 0x11 || vk == 0xA2 || vk == 0xA3) ctrl = !up;
+        else if (vk == 'V' && !up && ctrl) paste_into_front();
+    }
+    return n;
+}
 
 static struct { void *hwnd; int id, used; UINT mods, vk; } hk[16];
 

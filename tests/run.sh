@@ -168,6 +168,26 @@ check resume-from-tray-menu grep -q "resumed" "$T/d4.txt"
 xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 163 click 1; sleep 0.5
 send "dump|$T/d5.txt"; sleep 0.5
 check clear-all-from-tray-menu test ! -s "$T/d5.txt"
+
+# another program's window in front (winfront): the picked item is pasted into it, then the old clipboard comes back
+"$BIN/winfront" Notepad > "$T/wf" & WF=$!; PIDS+=($WF); sleep 0.5
+utf16 older | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
+utf16 newer | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
+send paste; sleep 1
+check paste-list-names-window test -n "$(win 'winfront에 붙여 넣기')"
+click "Welvirel 멀티 붙여넣기" 302 100; sleep 1.5
+check paste-into-window-in-front test "$(cat "$WINSTUB_DIR/windows/$(head -1 "$T/wf").pasted")" = older
+IZ_DATA=$T/data mono "$EXE" --test record dump 'expect=item0|T|newer' log="$T/p2.log" > /dev/null 2>&1
+result paste-puts-old-clipboard-back $?
+send "dump|$T/d6.txt"; sleep 0.5
+check paste-into-window-not-recorded test "$(cut -f4 "$T/d6.txt" | tr '\n' ' ')" = "newer older "
+kill $WF; mkdir -p "$HOME/Desktop"
+"$BIN/winfront" Progman > /dev/null & WF=$!; PIDS+=($WF); sleep 0.5
+send paste; sleep 1
+check desktop-in-front-opens-folder-list test -n "$(win '바탕 화면에 저장')"
+click "Welvirel 멀티 붙여넣기" 100 100; sleep 0.5
+check desktop-in-front-saves grep -qx $'\xef\xbb\xbfnewer' "$HOME"/Desktop/IxtaNia_*.txt
+kill $WF
 send "explorer|$T/out3"; sleep 1
 utf16 "new while open" | "$BIN/clipput" 13 - > /dev/null; sleep 1
 check open-list-follows-store test -n "$(win 'out3 폴더에 저장: .txt 파일')"
