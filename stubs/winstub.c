@@ -1,7 +1,11 @@
 /* Stand-in for Windows (user32/kernel32/advapi32) used when the program runs under Mono on Linux; not part of the Windows build. */
 #define _GNU_SOURCE
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <errno.h>
 #include <fcntl.h>
+#include <poll.h>
+#include <pthread.h>
 #include <signal.h>
 #include <stdarg.h>
 #include <stdint.h>
@@ -428,7 +432,76 @@ UINT SendInput(UINT n, void *inputs, int size) {
     return n;
 }
 
-static struct { void *hwnd; int id, used; UINT mods, vk; } hk[16];
+/* A registered key is also grabbed on the X display (its own connection), when there is one: a
+   thread waits for the presses and posts WM_HOTKEY to the window, as Mono's X11 driver takes a
+   posted message (a ClientMessage "_SWF_PostMessageAtom"). */
+static struct { void *hwnd; int id, used, code; UINT mods, vk; } hk[16];
+static Display *xd;
+static pthread_mutex_t xm = PTHREAD_MUTEX_INITIALIZER;
+static int (*x_old)(Display *, XErrorEvent *);
+static const unsigned x_locks[4] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };   /* CapsLock, NumLock */
+
+static int x_error(Display *d, XErrorEvent *e) { return d == xd ? 0 : x_old ? x_old(d, e) : 0; }
+
+static unsigned x_mods(UINT m) {   /* MOD_ALT, MOD_CONTROL, MOD_SHIFT, MOD_WIN */
+    return (m & 1 ? Mod1Mask : 0) | (m & 2 ? ControlMask : 0) | (m & 4 ? ShiftMask : 0) | (m & 8 ? Mod4Mask : 0);
+}
+
+static KeySym x_sym(UINT vk) {
+    if (vk >= 'A' && vk <= 'Z') return XK_a + (vk - 'A');
+    if (vk >= '0' && vk <= '9') return XK_0 + (vk - '0');
+    if (vk >= 0x70 && vk <= 0x87) return XK_F1 + (vk - 0x70);   /* VK_F1..VK_F24 */
+    return NoSymbol;
+}
+
+static void x_post(int i) {
+    XEvent e;
+    memset(&e, 0, sizeof e);
+    e.xclient.type = ClientMessage;
+    e.xclient.window = (Window)(uintptr_t)hk[i].hwnd;
+    e.xclient.message_type = XInternAtom(xd, "_SWF_PostMessageAtom", False);
+    e.xclient.format = 32;
+    e.xclient.data.l[0] = (long)(uintptr_t)hk[i].hwnd;
+    e.xclient.data.l[1] = 0x0312;   /* WM_HOTKEY */
+    e.xclient.data.l[2] = hk[i].id;
+    e.xclient.data.l[3] = hk[i].mods | hk[i].vk << 16;
+    XSendEvent(xd, e.xclient.window, False, NoEventMask, &e);
+    XFlush(xd);
+}
+
+static void *x_listen(void *arg) {
+    struct pollfd p = { ConnectionNumber(xd), POLLIN, 0 };
+    XEvent e;
+    (void)arg;
+    for (;;) {
+        pthread_mutex_lock(&xm);
+        while (XPending(xd)) {
+            XNextEvent(xd, &e);
+            for (int i = 0; e.type == KeyPress && i < 16; i++)
+                if (hk[i].used && hk[i].code == (int)e.xkey.keycode
+                    && x_mods(hk[i].mods) == (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask))) x_post(i);
+        }
+        pthread_mutex_unlock(&xm);
+        poll(&p, 1, 200);
+    }
+    return NULL;
+}
+
+/* Called with xm held. */
+static void x_grab(int i, int on) {
+    KeySym s; pthread_t t;
+    if (!xd) {
+        if (!on || !getenv("DISPLAY") || !(xd = XOpenDisplay(NULL))) return;
+        x_old = XSetErrorHandler(x_error);
+        if (!pthread_create(&t, NULL, x_listen, NULL)) pthread_detach(t);
+    }
+    if (on) hk[i].code = (s = x_sym(hk[i].vk)) == NoSymbol ? 0 : XKeysymToKeycode(xd, s);
+    if (!hk[i].code) return;
+    for (int k = 0; k < 4; k++)
+        if (on) XGrabKey(xd, hk[i].code, x_mods(hk[i].mods) | x_locks[k], DefaultRootWindow(xd), True, GrabModeAsync, GrabModeAsync);
+        else XUngrabKey(xd, hk[i].code, x_mods(hk[i].mods) | x_locks[k], DefaultRootWindow(xd));
+    XSync(xd, False);
+}
 
 BOOL RegisterHotKey(void *hwnd, int id, UINT mods, UINT vk) {
     char p[600]; int i, pid;
@@ -437,7 +510,10 @@ BOOL RegisterHotKey(void *hwnd, int id, UINT mods, UINT vk) {
     if (pid && pid != getpid() && alive(pid)) return 0;
     for (i = 0; i < 16 && hk[i].used; i++);
     if (i == 16 || !write_pid(p)) return 0;
-    hk[i].hwnd = hwnd; hk[i].id = id; hk[i].used = 1; hk[i].mods = mods; hk[i].vk = vk;
+    pthread_mutex_lock(&xm);
+    hk[i].hwnd = hwnd; hk[i].id = id; hk[i].used = 1; hk[i].mods = mods; hk[i].vk = vk; hk[i].code = 0;
+    x_grab(i, 1);
+    pthread_mutex_unlock(&xm);
     return 1;
 }
 
@@ -446,7 +522,10 @@ BOOL UnregisterHotKey(void *hwnd, int id) {
     for (int i = 0; i < 16; i++) {
         if (!hk[i].used || hk[i].hwnd != hwnd || hk[i].id != id) continue;
         if (read_pid(P(p, "hotkeys/%u_%u", hk[i].mods, hk[i].vk)) == getpid()) unlink(p);
+        pthread_mutex_lock(&xm);
+        x_grab(i, 0);
         hk[i].used = 0;
+        pthread_mutex_unlock(&xm);
         return 1;
     }
     return 0;

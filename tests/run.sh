@@ -3,7 +3,7 @@
 # (--test ... expect=NAME|VALUE, exit code = failures), then the running program, driven as a user
 # would (another process copying, commands on its pipe, keys and clicks with xdotool).
 # Ends with the line "N passed, N failed". Needs mono, Xvfb (when there is no DISPLAY), xdotool,
-# x11-utils, openbox and python3.
+# x11-utils, openbox, trayer and python3.
 set -u
 cd "$(dirname "$0")/.."
 ROOT=$PWD
@@ -112,13 +112,9 @@ P1=$((20000 + RANDOM % 20000)); P2=$((P1 + 1))
 python3 stubs/site.py $P1 1.2.0.0 "$T/reports.txt" & PIDS+=($!)
 python3 stubs/site.py $P2 1.0.0.0 "$T/reports2.txt" & PIDS+=($!)
 
-# A: an earlier user of this machine, started hidden (--tray), holding Ctrl+Alt+Q; its site announces the same version.
-mkdir -p "$T/a"
-printf 'key=Ctrl+Alt+Q\nfirstrundone=1\nautostartasked=1\ncols=9\nrows=x\noursfirst=yes\n' > "$T/a/settings.txt"
-IZ_DATA=$T/a IZ_UPDATE_URL=http://127.0.0.1:$P2/v.json mono "$EXE" --tray > "$T/a.out" 2>&1 & PIDS+=($!)
-sleep 3
-check tray-start-is-silent bash -c "! grep -qF '실행 중입니다' '$T/seen.txt'"
-check settings-bad-values-keep-defaults grep -qz 'cols=3.rows=3.key=Ctrl+Alt+Q.oursfirst=1.apps=EXCEL,WINWORD,chrome,msedge' "$T/a/settings.txt"
+# a system tray, its icons at the top left; the program's icon docks only when it runs first
+trayer --edge top --align left > /dev/null 2>&1 & PIDS+=($!)
+for _ in $(seq 40); do [ -n "$(win panel)" ] && break; sleep 0.25; done; sleep 0.5
 # B: the user's first start, with a stale Explorer menu left by a moved exe.
 sed -i "s#$EXE#/old/MultiClipboard.exe#" "$REG/classes/directory/background/shell/bralatec/command/values.xml"
 mono "$EXE" --test autostart=unregister > /dev/null 2>&1
@@ -129,8 +125,6 @@ check first-run-saved grep -q 'firstrundone=1' "$T/b/settings.txt"
 check first-run-autostart grep -qF -- "$EXE&quot; --tray" "$REG/microsoft/windows/currentversion/run/values.xml"
 check start-fixes-explorer-menu grep -qF -- "$EXE&quot; --explorer" "$REG/classes/directory/background/shell/bralatec/command/values.xml"
 check update-balloon wait_seen "새 버전 V1.2.0.0" 30
-sleep 3
-check update-same-version-silent bash -c "grep -q GET '$T/reports2.txt.requests' && ! grep -qF '새 버전 V1.0.0.0' '$T/seen.txt'"
 
 utf16 "복사한 글" | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
 send "dump|$T/d1.txt"; sleep 0.5
@@ -152,13 +146,13 @@ result paste-puts-item-on-clipboard $?
 send "dump|$T/d2.txt"; sleep 0.5
 check paste-not-recorded test "$(wc -l < "$T/d2.txt")" = 2
 
-# tray menu (opened at the pointer): pause, then clear all
-xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 141 click 1; sleep 0.5
+# tray menu (opened at the pointer, by a right click on the tray icon or by the command): pause, then clear all
+xdotool mousemove 12 12 click 3; sleep 1; xdotool mousemove 77 53 click 1; sleep 0.5
 utf16 "while paused" | "$BIN/clipput" 13 - > /dev/null; sleep 0.8
 send "dump|$T/d3.txt"; sleep 0.5
-check pause-from-tray-menu bash -c "! grep -q paused '$T/d3.txt'"
-send paste; sleep 1
-check list-shows-paused test -n "$(win '기록 멈춤')"
+check tray-right-click-menu-pauses bash -c "! grep -q paused '$T/d3.txt'"
+xdotool mousemove 12 12 click 1; sleep 1
+check tray-left-click-list-shows-paused test -n "$(win '기록 멈춤')"
 xdotool key Escape; sleep 0.5
 check escape-hides-list test -z "$(win '기록 멈춤')"
 xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 141 click 1; sleep 0.5
@@ -169,12 +163,12 @@ xdotool mousemove 100 100; send traymenu; sleep 1; xdotool mousemove 165 163 cli
 send "dump|$T/d5.txt"; sleep 0.5
 check clear-all-from-tray-menu test ! -s "$T/d5.txt"
 
-# another program's window in front (winfront): the picked item is pasted into it, then the old clipboard comes back
+# another program's window in front (winfront), the hotkey pressed: the picked item is pasted into it, then the old clipboard comes back
 "$BIN/winfront" Notepad > "$T/wf" & WF=$!; PIDS+=($WF); sleep 0.5
 utf16 older | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
 utf16 newer | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
-send paste; sleep 1
-check paste-list-names-window test -n "$(win 'winfront에 붙여 넣기')"
+xdotool key ctrl+shift+v; sleep 1
+check hotkey-list-names-window test -n "$(win 'winfront에 붙여 넣기')"
 click "Welvirel 멀티 붙여넣기" 302 100; sleep 1.5
 check paste-into-window-in-front test "$(cat "$WINSTUB_DIR/windows/$(head -1 "$T/wf").pasted")" = older
 IZ_DATA=$T/data mono "$EXE" --test record dump 'expect=item0|T|newer' log="$T/p2.log" > /dev/null 2>&1
@@ -201,7 +195,15 @@ check settings-opens test -n "$(win "$SET")"
 click "$SET" 200 36; xdotool key shift+a; click "$SET" 560 413; sleep 0.5
 check settings-key-needs-ctrl-alt-win grep -q '^key=Ctrl+Shift+V$' "$T/b/settings.txt"
 send settings; sleep 1.5
-click "$SET" 200 36; xdotool key ctrl+alt+q; click "$SET" 560 413; sleep 0.5; xdotool key Return; sleep 0.5
+click "$SET" 200 36; xdotool key ctrl+alt+q
+# A: another copy (its own user name, so its own pipe), started hidden (--tray) now, takes Ctrl+Alt+Q; its site announces the same version.
+mkdir -p "$T/a"
+printf 'key=Ctrl+Alt+Q\nfirstrundone=1\nautostartasked=1\ncols=9\nrows=x\noursfirst=yes\n' > "$T/a/settings.txt"
+USER=earlier IZ_DATA=$T/a IZ_UPDATE_URL=http://127.0.0.1:$P2/v.json mono "$EXE" --tray > "$T/a.out" 2>&1 & PIDS+=($!)
+sleep 3
+check tray-start-is-silent bash -c "! grep -qF '실행 중입니다' '$T/seen.txt'"
+check settings-bad-values-keep-defaults grep -qz 'cols=3.rows=3.key=Ctrl+Alt+Q.oursfirst=1.apps=EXCEL,WINWORD,chrome,msedge' "$T/a/settings.txt"
+click "$SET" 560 413; sleep 0.5; xdotool key Return; sleep 0.5
 check settings-refuses-taken-key grep -q '^key=Ctrl+Shift+V$' "$T/b/settings.txt"
 click "$SET" 200 36; xdotool key ctrl+alt+b; click "$SET" 188 116; xdotool key Down Return; sleep 0.3
 click "$SET" 300 66; click "$SET" 520 75; sleep 1
@@ -231,10 +233,24 @@ import json, sys
 r = json.loads(open('$T/reports.txt').readline())
 sys.exit(0 if r['text'] == 'it broke' and 'cols=4' in r['settings'] and 'log' in r else 1)"
 
+check update-same-version-silent bash -c "for _ in \$(seq 60); do grep -q GET '$T/reports2.txt.requests' && break; sleep 0.5; done
+  sleep 2; grep -q GET '$T/reports2.txt.requests' && ! grep -qF '새 버전 V1.0.0.0' '$T/seen.txt'"
+
 send quit; sleep 2
 check quit-ends-process bash -c "! kill -0 $B"
+# others first, for winfront (settings written before the restart): its window takes the hotkey as its own Ctrl+Shift+V
+sed -i 's/^key=.*/key=Ctrl+Shift+V/; s/^apps=.*/&,winfront/' "$T/b/settings.txt"
 mono "$EXE" > "$T/b2.out" 2>&1 & B=$!; PIDS+=($B)
 check restart-running-balloon wait_seen "시계 옆에서 실행 중입니다" 10
+"$BIN/winfront" Notepad > "$T/wf" & WF=$!; PIDS+=($WF); sleep 0.5
+utf16 "handed over" | "$BIN/clipput" 13 - > /dev/null; sleep 0.6
+xdotool key ctrl+shift+v; sleep 1.5
+check others-first-hands-key-over test -z "$(win 'winfront에 붙여 넣기')" -a "$(cat "$WINSTUB_DIR/windows/$(head -1 "$T/wf").pasted")" = "handed over"
+kill $WF; cp "$BIN/winfront" "$T/otherfront"
+LD_LIBRARY_PATH=$BIN "$T/otherfront" Notepad > /dev/null & WF=$!; PIDS+=($WF); sleep 0.5
+xdotool key ctrl+shift+v; sleep 1.5
+check others-first-key-registered-again test -n "$(win 'otherfront에 붙여 넣기')"
+kill $WF
 send quit; sleep 1.5
 mono "$EXE" --explorer "$T/out3" > "$T/b3.out" 2>&1 & PIDS+=($!); sleep 4
 check explorer-start-opens-list test -n "$(win 'out3 폴더에 저장')"
