@@ -71,6 +71,7 @@ namespace MultiClipboard
                     // skipped.
                     try { if (p.StartTime < first) first = p.StartTime; }
                     catch { }
+                    finally { p.Dispose(); }
                 }
                 if (first == DateTime.MaxValue) return false;  // 로그인 중이 아니다
                 // With no explorer process found, this is never treated as a logon start.

@@ -131,11 +131,11 @@ namespace MultiClipboard
                 }
             }
             finally { Native.CloseClipboard(); }
-            // An item counts as captured only if at least one format was kept; otherwise callers
-            // get null.
-            if (item.Formats.Count == 0) return null;
             // 編集画面の再読込(raw)ではプレビュー/表示名は再生成しない
             if (!raw) Describe(item);
+            // An item counts as captured only if at least one format was kept, also after
+            // shrinking; otherwise callers get null.
+            if (item.Formats.Count == 0) return null;
             return item;
         }
 
@@ -335,7 +335,7 @@ namespace MultiClipboard
             // file list from matching identical text.
             if (item.HasFiles) b = Encoding.UTF8.GetBytes("F|" + string.Join("|", item.Files));
             else if (item.HasText) b = Encoding.UTF8.GetBytes("T|" + item.Text);
-            else b = (item.Get("PNG") ?? item.Get(CF_DIB) ?? item.Formats.OrderByDescending(x => x.Data.Length).First()).Data;
+            else b = (item.Get("PNG") ?? item.Get(CF_DIB) ?? item.Formats.OrderByDescending(x => x.Data.Length).FirstOrDefault())?.Data ?? new byte[0];
             // MD5 is used only to compare items for duplicates.
             using (var md5 = MD5.Create()) return Convert.ToBase64String(md5.ComputeHash(b));
         }

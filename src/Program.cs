@@ -198,10 +198,10 @@ namespace MultiClipboard
                             using (var bmp = new System.Drawing.Bitmap(int.Parse(p[0]), int.Parse(p[1])))
                             {
                                 using (var g = System.Drawing.Graphics.FromImage(bmp))
+                                using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(196, 86, 18)))
                                 {
                                     g.Clear(System.Drawing.Color.FromArgb(31, 58, 104));
-                                    g.FillEllipse(new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(196, 86, 18)),
-                                                  2, 2, bmp.Width / 2, bmp.Height / 2);
+                                    g.FillEllipse(brush, 2, 2, bmp.Width / 2, bmp.Height / 2);
                                 }
                                 Clipboard.SetDataObject(new DataObject(DataFormats.Bitmap, bmp), true, 10, 100);
                             }

@@ -64,6 +64,8 @@ t picture-from-other-program record dump "save=0|$T/out2" 'expect=save|IxtaNia_2
   'menu=0|notepad' 'expect=menu|원본 그대로:O(x),서식 없이:T(x),파일 이름:N(x),파일 경로:P(x)' 'menu=0|mspaint' 'expect=menu|원본 그대로:O,서식 없이:T(x),파일 이름:N(x),파일 경로:P(x)'
 check picture-size grep -q "^ITEM${TAB}0${TAB}I${TAB}4x3" "$T/picture-from-other-program.log"
 check picture-saved-as-png bash -c "head -c 4 '$T/out2/IxtaNia_261031_155200.png' | grep -q PNG"
+# over the cap with no format that fits once shrunk: nothing is kept, and reading does not fail
+t picture-over-cap-skipped itemcap=50 record 'expect=record|none' dump 'expect=count|0'
 t menu-program 'settext=a\tb' record 'menu=0|notepad' 'expect=menu|원본 그대로:O,서식 없이:T,파일 이름:N(x),파일 경로:P(x)' 'expect=menuhint|서식 없이 붙이면 칸 나눔(탭)이 빈칸이 됩니다.' \
   'source=0|EXCEL' 'menu=0|EXCEL' 'expect=menuhint|엑셀에서 엑셀로 — 서식 없이 붙여도 칸 나눔을 지킵니다.' settext=plain record 'menu=0|notepad' 'expect=menuhint|'
 t menu-folder "setfiles=$T/f1;$T/fd" record "menu=0|explorer|$T/out" 'expect=menu|원본 그대로:O,서식 없이:T,파일 이름:N,파일 경로:P' 'expect=bar|out 폴더에 저장: 복사한 파일 그대로' \
