@@ -1,61 +1,83 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 
 namespace MultiClipboard
 {
-    /// <summary>클립 한 건의 내용 형식 하나 — 있는 그대로.</summary>
-    internal class ClipFormat
+    /// <summary>
+    /// Holds items newest-first at index 0 and never keeps more than Capacity.
+    /// </summary>
+    class ClipStore
     {
-        /// <summary>
-        /// Only meaningful for standard formats. Get(uint) ignores ids at or above 0xC000, the
-        /// range Windows gives to registered formats, which are matched by Name.
-        /// </summary>
-        public uint Id;          // 표준 형식은 번호
-        public string Name;      // 이름 있는 형식은 이름
-        /// <summary>
-        /// This must never be null, because Bytes reads Length from every entry.
-        /// </summary>
-        public byte[] Data;
-    }
+        public int Capacity { get; private set; }
+        public event Action Changed;
+        readonly List<ClipItem> items = new List<ClipItem>();
 
-    internal class ClipItem
-    {
-        public DateTime Time = DateTime.Now;
-        public string Source = "";
-
-        // 내용 형식 모두
-        public List<ClipFormat> Formats = new List<ClipFormat>();
-
-        // 붙여넣는 방식을 고르기 위한 풀이
-        public string Text;                 // 글 — 유니코드
-        public List<string> Files;          // 파일 목록
         /// <summary>
-        /// HasImage tests only this size, so a capture with an image must set a non-empty size even
-        /// if Thumb is null.
+        /// Capacity is at least 1, so the newest item is always kept.
         /// </summary>
-        public System.Drawing.Size ImageSize; // 그림의 크기 — 그림이 없으면 비어 있음
-        public System.Drawing.Bitmap Thumb; // 목록에 보여 줄 작은 그림
-        public bool Rich;                   // 모양을 갖춘 글이 있음
-        public bool Table;                  // 표 형식이 있음
-        /// <summary>
-        /// The match ignores case, so "excel" and "Excel" count as well.
-        /// </summary>
-        public bool FromExcel { get { return Source.Equals("EXCEL", StringComparison.OrdinalIgnoreCase); } } // 엑셀에서 복사함
-        public bool CanPlain { get { return HasText || HasFiles; } } // 글로 풀 것이 있음
-        public bool Partial;
+        public ClipStore(int capacity) { Capacity = Math.Max(1, capacity); }
 
-        public string Key;
+        public IReadOnlyList<ClipItem> Items { get { return items; } }
+        public int Count { get { return items.Count; } }
 
-        public bool HasText { get { return !string.IsNullOrEmpty(Text); } }
-        public bool HasImage { get { return !ImageSize.IsEmpty; } }
-        public bool HasFiles { get { return Files != null && Files.Count > 0; } }
+        public void Add(ClipItem item)
+        {
+            if (item == null) return;
+            // Keys match when content matches; the old entry's thumbnail is released and the new
+            // item goes to the front.
+            int dup = items.FindIndex(x => x.Key == item.Key);       // 重複は先頭に繰り上げる
+            if (dup >= 0) { Dispose(items[dup]); items.RemoveAt(dup); }
+            items.Insert(0, item);
+            Trim();
+            Changed?.Invoke();
+        }
+
+        public int Resize(int capacity)
+        {
+            Capacity = Math.Max(1, capacity);
+            int before = items.Count;
+            Trim();                                          // 溢れた古いクリップを捨てる
+            Changed?.Invoke();
+            // Returns how many items the trim removed.
+            return before - items.Count;
+        }
+
         /// <summary>
-        /// This is summed as long so that many large formats cannot overflow an int.
+        /// Reports how many items would drop for the given capacity without changing anything,
+        /// using that value as given.
         /// </summary>
-        public long Bytes { get { return Formats.Sum(f => (long)f.Data.Length); } }
-        public ClipFormat Get(uint id) { return Formats.FirstOrDefault(f => f.Id == id && id < 0xC000); }
-        public ClipFormat Get(string name) { return Formats.FirstOrDefault(f => f.Name == name); }
+        public int WouldDrop(int capacity) { return Math.Max(0, items.Count - capacity); }
+
+        public void Clear()
+        {
+            foreach (var i in items) Dispose(i);
+            items.Clear();
+            Changed?.Invoke();
+        }
+
+        /// <summary>
+        /// The sum is recomputed on every read.
+        /// </summary>
+        public long Bytes { get { return items.Sum(x => x.Bytes); } }
+
+        void Trim()
+        {
+            // Items are removed from the end, which holds the oldest ones.
+            while (items.Count > Capacity)
+            {
+                Dispose(items[items.Count - 1]);
+                items.RemoveAt(items.Count - 1);
+            }
+        }
+
+        /// <summary>
+        /// Only the thumbnail bitmap is released; the format data stays with the item.
+        /// </summary>
+        static void Dispose(ClipItem x)
+        {
+            try { x.Thumb?.Dispose(); } catch { }
+            x.Thumb = null;
+        }
     }
 }
