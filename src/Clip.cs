@@ -156,8 +156,8 @@ namespace MultiClipboard
             item.Rich = item.Get("HTML Format") != null || item.Get("Rich Text Format") != null;
             item.Table = item.Get("XML Spreadsheet") != null || item.Get("Biff12") != null ||
                          item.Get("Biff8") != null ||
-                         (item.Get("HTML Format") is ClipFormat hh &&
-                          Encoding.UTF8.GetString(hh.Data).IndexOf("<table", StringComparison.OrdinalIgnoreCase) >= 0);
+                         (item.Get("HTML Format") is ClipFormat html &&
+                          Encoding.UTF8.GetString(html.Data).IndexOf("<table", StringComparison.OrdinalIgnoreCase) >= 0);
 
             Bitmap img = null;
             // An undecodable image is ignored, so text and file previews still get built.

@@ -23,13 +23,13 @@ namespace MultiClipboard
             if (exIdx >= 0)
                 cmd = "explorer|" + (exIdx + 1 < args.Length ? args[exIdx + 1] : "");
             // --cmd= wins over --explorer when both are given, because it is assigned later.
-            var one = args.FirstOrDefault(a => a.StartsWith("--cmd="));
-            if (one != null) cmd = one.Substring(6);
+            var cmdArg = args.FirstOrDefault(a => a.StartsWith("--cmd="));
+            if (cmdArg != null) cmd = cmdArg.Substring(6);
             bool wantTray = args.Contains("--tray");
 
             // The mutex name includes the user name so each user gets their own single instance;
             // createdNow is false when another process of the same user already owns it.
-            var m0 = new Mutex(true, "TalleTo_MultiClipboard_" + Environment.UserName, out bool createdNow);
+            var mutex = new Mutex(true, "TalleTo_MultiClipboard_" + Environment.UserName, out bool createdNow);
             try
             {
                 // A second copy never opens a window: it only forwards its command and exits,
@@ -87,11 +87,11 @@ namespace MultiClipboard
                 Application.Run(app);
                 // Keeps the mutex reachable until the message loop ends; otherwise it could be
                 // collected and a second copy would see no owner.
-                GC.KeepAlive(m0);
+                GC.KeepAlive(mutex);
             }
             finally
             {
-                m0?.Dispose();
+                mutex?.Dispose();
             }
             return 0;
         }
@@ -104,16 +104,16 @@ namespace MultiClipboard
         private static int TestMode(string[] args)
         {
             // Unknown or empty mode text falls back to Original; "1" is accepted as Plain.
-            PasteMode ModeOf(string lp) =>
-                lp == "plain" || lp == "1" ? PasteMode.Plain :
-                lp == "names" ? PasteMode.Names :
-                lp == "paths" ? PasteMode.Paths : PasteMode.Original;
+            PasteMode ModeOf(string name) =>
+                name == "plain" || name == "1" ? PasteMode.Plain :
+                name == "names" ? PasteMode.Names :
+                name == "paths" ? PasteMode.Paths : PasteMode.Original;
             // Drops CR and escapes LF and tab so each value stays on one tab-separated result
             // line.
-            string Esc(string lq) => (lq ?? "(null)")
+            string Esc(string text) => (text ?? "(null)")
                 .Replace("\r", "").Replace("\n", "\\n").Replace("\t", "\\t");
             // Turns the escaped \n into CRLF, the line break clipboard text normally carries.
-            string Un(string ls) => ls.Replace("\\t", "\t").Replace("\\n", "\r\n");
+            string Un(string text) => text.Replace("\\t", "\t").Replace("\\n", "\r\n");
 
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("Welvirel Multi Clipboard 1.0.0.0 " + AppInfo.KindText + " test");
@@ -211,10 +211,10 @@ namespace MultiClipboard
                         {
                             // Needs "watch" before it, or watcher is null and the step counts as
                             // an error.
-                            uint seqA = Clip.Write(watcher.Handle, Clip.Original(At(val)));
+                            uint seq = Clip.Write(watcher.Handle, Clip.Original(At(val)));
                             // The sequence number of our own write is recorded so the watcher can
                             // tell this change apart from one made by another program.
-                            watcher.MarkOwn(seqA);
+                            watcher.MarkOwn(seq);
                             break;
                         }
                         case "recorded": Put("recorded", watcher.Recorded.ToString()); break;
@@ -309,13 +309,13 @@ namespace MultiClipboard
                             bool plain = mode != PasteMode.Original;
                             var items = plain ? Clip.TextOnly(Paster.PlainText(it, p.Length > 2 ? p[2] : "", mode))
                                               : Clip.Original(it);
-                            uint seqW = Clip.Write(owner.Handle, items);
+                            uint seq = Clip.Write(owner.Handle, items);
                             // Reading back the clipboard right after writing shows what other
                             // programs would now receive.
                             var back = Clip.Read(owner.Handle, out _, true);
                             Clip.Describe(back);
                             var dropOut = back.Get("Preferred DropEffect");
-                            Put("write", "seq=" + (seqW == 0 ? "0" : "ok") + "\tkinds=" + Kinds(back) +
+                            Put("write", "seq=" + (seq == 0 ? "0" : "ok") + "\tkinds=" + Kinds(back) +
                                 "\tn=" + back.Formats.Count + "\tdrop=" + (dropOut == null ? "-" : System.BitConverter.ToInt32(dropOut.Data, 0).ToString()) +
                                 "\ttext=" + Esc(back.Text));
                             if (plain) break;

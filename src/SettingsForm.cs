@@ -154,14 +154,14 @@ internal class SettingsForm : Form
         menuReg = Soft(g3, "등록", 118, 9);
         menuUn = Btn(g3, "해제", 186, 9, 62, 30);
         Lbl(g3, "빈 곳 우클릭 → 파일로 저장 (윈도우 11: 추가 옵션 표시)", 256, 15, Ui.Small, AppInfo.Dim);
-        menuReg.Click += (_, _) => { try { ExplorerMenu.Register(); } catch (Exception k) { Fail(k); } RefreshButtons(); };
+        menuReg.Click += (_, _) => { try { ExplorerMenu.Register(); } catch (Exception ex) { Fail(ex); } RefreshButtons(); };
         menuUn.Click += (_, _) => { ExplorerMenu.Unregister(); RefreshButtons(); };
 
         Line(g3, 46);
         Lbl(g3, "시작 메뉴", 14, 58, bold);
         startReg = Soft(g3, "등록", 118, 51);
         startUn = Btn(g3, "해제", 186, 51, 62, 30);
-        startReg.Click += (_, _) => { try { StartMenu.Register(); } catch (Exception m) { Fail(m); } RefreshButtons(); };
+        startReg.Click += (_, _) => { try { StartMenu.Register(); } catch (Exception ex) { Fail(ex); } RefreshButtons(); };
         startUn.Click += (_, _) => { StartMenu.Unregister(); RefreshButtons(); };
 
         // --- 아래 줄 ---
