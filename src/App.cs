@@ -42,7 +42,7 @@ namespace MultiClipboard
             // and the paste window can be shown from hotkey callbacks before it was ever
             // displayed.
             paste.CreateControl();
-            IntPtr pasteHandle = paste.Handle; // 핸들을 미리 만든다
+            _ = paste.Handle; // 핸들을 미리 만든다
 
             iconOn = AppInfo.IconOfSize(16);
             iconOff = Gray(iconOn);

@@ -151,7 +151,7 @@ namespace MultiClipboard
                             vals.TryGetValue(p[0], out string got);
                             string want = p.Length > 1 ? p[1] : "";
                             bool ok = got == want;
-                            sb.AppendLine((ok ? "OK\t" : "FAIL\t") + p[0] + "\twant=" + (p.Length>1?p[1]:"") + "\tgot=" + got);
+                            sb.AppendLine((ok ? "OK\t" : "FAIL\t") + p[0] + "\twant=" + want + "\tgot=" + got);
                             if (!ok) fail++;
                             break;
                         }
@@ -183,12 +183,12 @@ namespace MultiClipboard
                         case "setcut":
                         {
                             var items = new System.Collections.Generic.List<ClipFormat>();
-                            // Format 15 is the standard file-drop format; the paths are separated
+                            // CF_HDROP is the standard file-drop format; the paths are separated
                             // by ';'.
-                            items.Add(new ClipFormat { Id = 15u, Name = "#15",
+                            items.Add(new ClipFormat { Id = Clip.CF_HDROP, Name = "#15",
                                                        Data = Clip.MakeDrop(val.Split(';')) });
                             items.Add(Named("Preferred DropEffect",
-                                System.BitConverter.GetBytes((k == "setcut") ? 2 : 5)));
+                                BitConverter.GetBytes((k == "setcut") ? 2 : 5)));
                             Set(owner.Handle, items);
                             break;
                         }
@@ -263,7 +263,7 @@ namespace MultiClipboard
                                 Put("save", Paster.SaveToFolder(At(p[0]), ModeOf(p.Length > 2 ? p[2] : ""), p[1],
                                     new DateTime(2026, 10, 31, 15, 52, 0)));
                             }
-                            catch (System.InvalidOperationException e) { Put("save", "ERR " + Esc(e.Message)); }
+                            catch (InvalidOperationException e) { Put("save", "ERR " + Esc(e.Message)); }
                             break;
                         }
                         // menu=항목|프로그램[|적용할폴더] -> 이름:단축키(x=사용 불가), 이어서 힌트 한 줄
@@ -288,7 +288,7 @@ namespace MultiClipboard
                             var end = DateTime.Now.AddMilliseconds(int.Parse(val));
                             while (DateTime.Now < end)
                             {
-                                System.Windows.Forms.Application.DoEvents();
+                                Application.DoEvents();
                                 Thread.Sleep(10);
                             }
                             break;
@@ -316,7 +316,7 @@ namespace MultiClipboard
                             Clip.Describe(back);
                             var dropOut = back.Get("Preferred DropEffect");
                             Put("write", "seq=" + (seq == 0 ? "0" : "ok") + "\tkinds=" + Kinds(back) +
-                                "\tn=" + back.Formats.Count + "\tdrop=" + (dropOut == null ? "-" : System.BitConverter.ToInt32(dropOut.Data, 0).ToString()) +
+                                "\tn=" + back.Formats.Count + "\tdrop=" + (dropOut == null ? "-" : BitConverter.ToInt32(dropOut.Data, 0).ToString()) +
                                 "\ttext=" + Esc(back.Text));
                             if (plain) break;
                             // Counts formats that are missing or whose bytes differ; only the
@@ -340,7 +340,7 @@ namespace MultiClipboard
                         case "saveload":
                         {
                             var want = new Settings { Cols = 5, Rows = 2, OursFirst = false,
-                                Key = new Hotkey { Mods = 3u, Vk = 0x42 } };
+                                Key = new Hotkey { Mods = Native.MOD_CONTROL | Native.MOD_ALT, Vk = (uint)Keys.B } };
                             want.OtherApps = new System.Collections.Generic.List<string> { "notepad", "EXCEL" };
                             want.Save();
                             var got = Settings.Load();

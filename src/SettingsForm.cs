@@ -329,8 +329,8 @@ internal class HotkeyBox : TextBox
         if ((keyData & Keys.Shift) != 0) flags |= Native.MOD_SHIFT;
         if ((keyData & Keys.Alt) != 0) flags |= Native.MOD_ALT;
         // Win is not part of keyData, so the left and right Win key states are read directly.
-        if ((ModifierKeys & Keys.LWin) != 0 || (Native.GetAsyncKeyState(0x5B) & 0x8000) != 0
-            || (Native.GetAsyncKeyState(0x5C) & 0x8000) != 0) flags |= Native.MOD_WIN;
+        if ((ModifierKeys & Keys.LWin) != 0 || (Native.GetAsyncKeyState((int)Keys.LWin) & 0x8000) != 0
+            || (Native.GetAsyncKeyState((int)Keys.RWin) & 0x8000) != 0) flags |= Native.MOD_WIN;
         // A key with no modifier, or with Shift alone, would clash with normal typing, so it is
         // refused.
         if (flags == 0 || flags == Native.MOD_SHIFT) { Text = "Ctrl·Alt와 같이 누르세요"; return true; }
