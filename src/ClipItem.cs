@@ -35,8 +35,8 @@ namespace MultiClipboard
         /// HasImage tests only this size, so a capture with an image must set a non-empty size even
         /// if Thumb is null.
         /// </summary>
-        public Size ImageSize; // 그림의 크기 — 그림이 없으면 비어 있음
-        public Bitmap Thumb; // 목록에 보여 줄 작은 그림
+        public Size ImageSize;              // 그림의 크기 — 그림이 없으면 비어 있음
+        public Bitmap Thumb;                // 목록에 보여 줄 작은 그림
         public bool Rich;                   // 모양을 갖춘 글이 있음
         public bool Table;                  // 표 형식이 있음
         /// <summary>
